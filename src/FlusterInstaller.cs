@@ -10,7 +10,8 @@ class FlusterInstaller
 
     // Setting up parameters for the setup
     private static string fluster_version = "1.0.0";
-    private static string fluster_msix = "https://project.example/uwp/releases/download/test/Fluster.msix";
+    private static string fluster_server = Environment.GetEnvironmentVariable("FLUSTER_SERVER") ?? "https://project.example/uwp";
+    private static string fluster_msix = fluster_server + "/releases/download/test/Fluster.msix";
 
     static async Task Main(string[] args)
     {
@@ -38,7 +39,7 @@ class FlusterInstaller
             try
             {
                 // Fetch the latest version
-                string latestVersion = (await client.GetStringAsync("https://project.example/uwp/main/version.txt")).Trim();
+                string latestVersion = (await client.GetStringAsync(fluster_server + "/main/version.txt")).Trim();
 
                 // Compare with the current version in the app
                 if (fluster_version != latestVersion)
