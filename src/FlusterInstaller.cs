@@ -30,7 +30,7 @@ class FlusterInstaller
         await DownloadArchive(fluster_msix, Path.Combine(flusterDirectory, "temp.msix"));
 
         // Extraction, then launch necessary powershell command to register the application
-        SetupFluster(Path.Combine(flusterDirectory, "temp.msix"), flusterDirectory);
+        await SetupFluster(Path.Combine(flusterDirectory, "temp.msix"), flusterDirectory);
     }
     private static async Task IsUpdated()
     {
@@ -68,7 +68,7 @@ class FlusterInstaller
         await Task.Delay(3000);
         Environment.Exit(1);
     }
-    private static async void SetupFluster(string msix, string setupPath)
+    private static async Task SetupFluster(string msix, string setupPath)
     {
         try
         {
@@ -94,7 +94,15 @@ class FlusterInstaller
                 };
 
                 process.Start();
+                process.BeginOutputReadLine();
+                string error = process.StandardError.ReadToEnd();
                 process.WaitForExit();
+
+                // Registration failed, for example because developer mode is off
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception(error);
+                }
 
                 Console.WriteLine("[Fluster] Installed Fluster on your machine, you can now open it as if you were going to use the normal app");
 
@@ -106,7 +114,7 @@ class FlusterInstaller
         {
             Console.WriteLine($"[Fluster] Something went wrong while we attempted to setup Fluster: {ex}");
             await Task.Delay(3000);
-            Environment.Exit(0);
+            Environment.Exit(1);
         }
     }
     private static async Task DownloadArchive(string endpoint, string destination)
@@ -132,6 +140,12 @@ class FlusterInstaller
             catch (HttpRequestException e)
             {
                 Console.WriteLine(e.Message);
+
+                // Remove the folder again, so a later run is not blocked by it
+                fileStream.Close();
+                Directory.Delete("C:\\Fluster", true);
+                await Task.Delay(3000);
+                Environment.Exit(1);
             }
         }
     }

@@ -29,6 +29,13 @@ run install "http://127.0.0.1:$port"
     && [ ! -e 'C:\Fluster/temp.msix' ] && [ "$(cat AppxPackages.txt)" = 'Fluster 1.0.0.0 C:\Fluster' ]
 result $? install
 
+# A powershell that refuses to register, as Windows does when developer mode is off
+mkdir "$tmp/nodev" && printf '#!/bin/sh\necho "Deployment failed: developer mode is off" >&2\nexit 1\n' > "$tmp/nodev/powershell"
+chmod +x "$tmp/nodev/powershell"
+PATH="$tmp/nodev:$PATH" run register "http://127.0.0.1:$port"
+[ $code = 1 ] && grep -q "Something went wrong.*developer mode is off" <<<"$out" && ! grep -q "Installed Fluster" <<<"$out"
+result $? "registration fails"
+
 mkdir -p "$tmp/existing/C:\Fluster"
 run existing "http://127.0.0.1:$port"
 [ $code = 1 ] && grep -q "already have an Fluster installation" <<<"$out" && [ -z "$(ls -A 'C:\Fluster')" ]
@@ -40,8 +47,8 @@ run outdated "http://127.0.0.1:$port"
 result $? "outdated installer"
 
 run unreachable "http://127.0.0.1:$(free_port)"
-[ $code = 0 ] && grep -q "Error checking for updates" <<<"$out" \
-    && grep -q "Something went wrong while we attempted to setup Fluster" <<<"$out" && [ ! -e AppxPackages.txt ]
+[ $code = 1 ] && grep -q "Error checking for updates" <<<"$out" && ! grep -q "Setting up Fluster" <<<"$out" \
+    && [ ! -e 'C:\Fluster' ] && [ ! -e AppxPackages.txt ]
 result $? "release host unreachable"
 
 echo "$passed passed, $failed failed"
